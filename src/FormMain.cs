@@ -384,7 +384,7 @@ namespace SettingFileUtility
             {
                 this.UptdateApplicationInfo();
 
-                var checkPath = string.Join("\\", new string[]
+                var checkPath = Path.Combine(new string[]
                 {
                     mUserApplicationData,
                     mCompanyName,
@@ -448,7 +448,7 @@ namespace SettingFileUtility
             {
                 this.UptdateApplicationInfo();
 
-                var checkPath = string.Join("\\", new string[]
+                var checkPath = Path.Combine(new string[]
                 {
                     mCommonApplicationData,
                     mCompanyName,
@@ -1246,7 +1246,7 @@ namespace SettingFileUtility
             // under the user's folder. Both use the company name and then the application name.
             if (settingFileInfo.AllUsers)
             {
-                var fileName = string.Join("\\", new string[]
+                var fileName = Path.Combine(new string[]
                 {
                     mCommonApplicationData,
                     mCompanyName,
@@ -1264,7 +1264,7 @@ namespace SettingFileUtility
             }
 
             {
-                var fileName = string.Join("\\", new string[]
+                var fileName = Path.Combine(new string[]
                 {
                     mUserApplicationData,
                     mCompanyName,
@@ -1292,7 +1292,7 @@ namespace SettingFileUtility
             foreach (var applicationName in mApplicationNames)
             {
                 if (!Directory.Exists(
-                        string.Join("\\", new string[]
+                        Path.Combine(new string[]
                             {
                                 mUserApplicationData,
                                 mCompanyName,
