@@ -315,15 +315,12 @@ namespace SettingFileUtility.Tests
         private void Drop(DialogResult answer, params string[] fullFileNames)
         {
             var finished = mFinishedTasks + 1;
-            typeof(FormMain)
-                .GetMethod("listViewSettingFile_DragDrop", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(mForm, new object[]
-                {
-                    mList,
-                    new DragEventArgs(
-                        new DataObject(DataFormats.FileDrop, fullFileNames),
-                        0, 0, 0, DragDropEffects.All, DragDropEffects.Copy),
-                });
+            this.Call(
+                "listViewSettingFile_DragDrop",
+                mList,
+                new DragEventArgs(
+                    new DataObject(DataFormats.FileDrop, fullFileNames),
+                    0, 0, 0, DragDropEffects.All, DragDropEffects.Copy));
             Assert.True(this.Pump(() => mFinishedTasks == finished, answer));
         }
 
@@ -343,9 +340,7 @@ namespace SettingFileUtility.Tests
         private CancelEventArgs Opening()
         {
             var e = new CancelEventArgs();
-            typeof(FormMain)
-                .GetMethod("contextMenuStripListItem_Opening", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(mForm, new object[] { null, e });
+            this.Call("contextMenuStripListItem_Opening", null, e);
             return e;
         }
 
@@ -400,6 +395,16 @@ namespace SettingFileUtility.Tests
         private string Time(string path)
         {
             return File.GetLastWriteTime(path).ToString("yyyy/MM/dd HH:mm:ss");
+        }
+
+        /// <summary>
+        /// フォームのイベントハンドラーを呼ぶ
+        /// </summary>
+        private void Call(string name, object sender, EventArgs e)
+        {
+            typeof(FormMain)
+                .GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(mForm, new object[] { sender, e });
         }
 
         /// <summary>
