@@ -70,10 +70,7 @@ namespace SettingFileUtility.Tests
         /// </summary>
         public void Dispose()
         {
-            foreach (var process in mProcesses)
-            {
-                process.Kill();
-            }
+            this.StopProcesses();
             mForm?.Close();
             Directory.Delete(mTemp, true);
             if (!mCommonCompanyExisted && Directory.Exists(mCommonCompany))
@@ -183,9 +180,7 @@ namespace SettingFileUtility.Tests
             this.Drop(DialogResult.Yes, source);
             Assert.StartsWith("確認: eDocArrangement2 が起動しています。", mMessages.Last());
             Assert.Equal("old", File.ReadAllText(target));
-            mProcesses[0].Kill();
-            mProcesses[0].WaitForExit();
-            mProcesses.Clear();
+            this.StopProcesses();
 
             // The All Users folder of eDocArrangement2 is missing, so its required file cannot be
             // copied.
@@ -237,9 +232,7 @@ namespace SettingFileUtility.Tests
             this.Click(remove, DialogResult.Yes);
             Assert.StartsWith("確認: eDocViewer が起動しています。", mMessages.Last());
             Assert.True(File.Exists(file));
-            mProcesses[0].Kill();
-            mProcesses[0].WaitForExit();
-            mProcesses.Clear();
+            this.StopProcesses();
 
             this.Click(remove, DialogResult.Yes);
             Assert.False(File.Exists(file));
@@ -307,6 +300,19 @@ namespace SettingFileUtility.Tests
             var path = Path.Combine(mTemp, processName);
             File.Copy("/bin/sleep", path);
             mProcesses.Add(Process.Start(path, "60"));
+        }
+
+        /// <summary>
+        /// 起動したプロセスを終了
+        /// </summary>
+        private void StopProcesses()
+        {
+            foreach (var process in mProcesses)
+            {
+                process.Kill();
+                process.WaitForExit();
+            }
+            mProcesses.Clear();
         }
 
         /// <summary>
