@@ -612,6 +612,11 @@ namespace SettingFileUtility
             {
                 return;
             }
+            // The dropped names and the rows are taken here too. The drop data is valid only
+            // until this handler returns, and a refresh on the UI thread can rebuild the rows
+            // while the background task walks them.
+            var droppedFullFileNames = (string[])e.Data.GetData(DataFormats.FileDrop);
+            var listViewFileInfos = mListViewFileInfos.ToList();
 
             // Runs off the UI thread because each copy can block in Retry for up to 3 seconds.
             // Every dialog and control access inside goes through Invoke.
@@ -624,7 +629,7 @@ namespace SettingFileUtility
                 {
                     var dropFullFileNames = new List<string>();
                     var noneTargetFileNames = new List<string>();
-                    foreach (var fullFileName in (string[])e.Data.GetData(DataFormats.FileDrop))
+                    foreach (var fullFileName in droppedFullFileNames)
                     {
                         var fileName = Path.GetFileName(fullFileName);
                         // Files are matched by lower-cased name only. A file whose name is not a
@@ -690,7 +695,7 @@ namespace SettingFileUtility
                         var fileExists = false;
                         // A name can match both the All Users entry and the current user entry. In
                         // that case the one dropped file replaces both.
-                        foreach (var listViewFileInfo in mListViewFileInfos)
+                        foreach (var listViewFileInfo in listViewFileInfos)
                         {
                             if (Path.GetFileName(listViewFileInfo.FileName).ToLower() != forCompareFileName)
                             {

@@ -321,13 +321,18 @@ namespace SettingFileUtility.Tests
         private void Drop(DialogResult answer, params string[] fullFileNames)
         {
             var finished = mFinishedTasks + 1;
+            var data = new DataObject(DataFormats.FileDrop, fullFileNames);
             this.Call(
                 "listViewSettingFile_DragDrop",
                 mList,
-                new DragEventArgs(
-                    new DataObject(DataFormats.FileDrop, fullFileNames),
-                    0, 0, 0, DragDropEffects.All, DragDropEffects.Copy));
+                new DragEventArgs(data, 0, 0, 0, DragDropEffects.All, DragDropEffects.Copy));
+            // The drop is over once its handler returns, so its data is gone, and a refresh on
+            // this thread has cleared the rows when the copy looks for its targets. The refresh
+            // fills them again at the end.
+            data.SetData(DataFormats.FileDrop, new string[0]);
+            this.Field<System.Collections.IList>("mListViewFileInfos").Clear();
             Assert.True(this.Pump(() => mFinishedTasks == finished, answer));
+            this.Call("comboBoxApplication_SelectedIndexChanged", mCombo, EventArgs.Empty);
         }
 
         /// <summary>
