@@ -375,14 +375,14 @@ namespace SettingFileUtility
             // is this form. That makes touching the controls inside them valid.
             Action<object, EventArgs> userSettingFile_Changed = (_sender, _e) =>
             {
-                this.UptdateSettingFileInfo();
+                this.UpdateSettingFileInfo();
             };
             // Runs when the user application data folder changes. It rebuilds the application
             // list, then creates or removes the recursive watcher on the company folder to match
             // whether that folder now exists.
             Action<object, EventArgs> userApplicationData_Changed = (_sender, _e) =>
             {
-                this.UptdateApplicationInfo();
+                this.UpdateApplicationInfo();
 
                 var checkPath = Path.Combine(new string[]
                 {
@@ -440,13 +440,13 @@ namespace SettingFileUtility
 
             Action<object, EventArgs> commonSettingFile_Changed = (_sender, _e) =>
             {
-                this.UptdateSettingFileInfo();
+                this.UpdateSettingFileInfo();
             };
             // This is the All Users counterpart of the user handler above. It keeps the
             // CommonSettingFile watcher in step with the common company folder.
             Action<object, EventArgs> commonApplicationData_Changed = (_sender, _e) =>
             {
-                this.UptdateApplicationInfo();
+                this.UpdateApplicationInfo();
 
                 var checkPath = Path.Combine(new string[]
                 {
@@ -563,14 +563,14 @@ namespace SettingFileUtility
         /// <param name="e"> イベントのパラメータ </param>
         private void comboBoxApplication_SelectedIndexChanged(object sender, EventArgs e)
         {
-            // Skips the refresh while UptdateApplicationInfo is replacing the data source. That
+            // Skips the refresh while UpdateApplicationInfo is replacing the data source. That
             // method restores the selection and refreshes the list itself afterwards.
             if (mManageApplicationNameCombobox.IsManaging)
             {
                 return;
             }
 
-            this.UptdateSettingFileInfo();
+            this.UpdateSettingFileInfo();
             // Remembered so the same application can be reselected after the list of applications
             // is rebuilt.
             mSelectedApplicationNameBefore = (string)comboBoxApplication.SelectedItem;
@@ -817,7 +817,7 @@ namespace SettingFileUtility
             }
             var fullFileNames = new List<string>();
             // Selected indices map one to one onto mListViewFileInfos, which
-            // UptdateSettingFileInfo fills in list order. Any index past its end is skipped.
+            // UpdateSettingFileInfo fills in list order. Any index past its end is skipped.
             foreach (int selectedIndex in listViewSettingFile.SelectedIndices)
             {
                 if (mListViewFileInfos.Count <= selectedIndex)
@@ -1288,7 +1288,7 @@ namespace SettingFileUtility
         /// <summary>
         /// アプリケーション情報を更新
         /// </summary>
-        private void UptdateApplicationInfo()
+        private void UpdateApplicationInfo()
         {
             // Only applications with a folder under the current user's company folder are listed,
             // kept in the order of mApplicationNames. This applies even to those that also have
@@ -1363,15 +1363,15 @@ namespace SettingFileUtility
 
             // The list is rebuilt here because the selection changes above were made while events
             // were suppressed, or may not have changed at all.
-            this.UptdateSettingFileInfo();
+            this.UpdateSettingFileInfo();
         }
 
         /// <summary>
         /// 設定ファイル情報リストを更新
         /// </summary>
-        private void UptdateSettingFileInfo()
+        private void UpdateSettingFileInfo()
         {
-            // With no valid selection, the list is left as it was. UptdateApplicationInfo clears
+            // With no valid selection, the list is left as it was. UpdateApplicationInfo clears
             // it before calling this method.
             var applicationName = this.SelectedApplicationName();
             if (string.IsNullOrWhiteSpace(applicationName) ||
