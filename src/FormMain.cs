@@ -1073,16 +1073,16 @@ namespace SettingFileUtility
                     // Each line names the owner, All Users or the current user, because the same
                     // file name can appear for both.
                     var userName = $"ユーザー {Environment.UserName}";
-                    var showFileNames1 = new List<string>();
+                    var showFileNames = new List<string>();
                     foreach (var fileInfo in fileInfos)
                     {
-                        showFileNames1.Add(
+                        showFileNames.Add(
                             $"{(fileInfo.AllUsers ? "All Users" : userName)} の " +
                             $"{Path.GetFileName(fileInfo.FileName)}");
                     }
 
                     var removeMessage =
-                        $"{string.Join("\n", showFileNames1.ToArray())}\n\n" +
+                        $"{string.Join("\n", showFileNames.ToArray())}\n\n" +
                         $"を削除します。よろしいですか？";
                     var result = DialogResult.Cancel;
                     this.Invoke(
